@@ -27,7 +27,7 @@ namespace Eltador
 
             // Makes the map navigator theme resources available to whoever resolves
             // ResourceInclude instances.
-            builder.RegisterInstance(new ResourceInclude(null)
+            builder.RegisterInstance(new ResourceInclude((Uri)null)
             {
                 Source = new Uri($"avares://Eltador.MapNavigator/MapNavigator/MapNavigatorThemes.axaml")
             });

@@ -32,7 +32,7 @@ namespace Eltador.MapNavigator
 
         private static readonly DirectProperty<MapAreaAdorner, ResizeGripDirection> DirectionProperty =
             AvaloniaProperty.RegisterDirect<MapAreaAdorner, ResizeGripDirection>(
-                nameof(Direction), o => o.Direction, defaultValue: ResizeGripDirection.None);
+                nameof(Direction), o => o.Direction, unsetValue: ResizeGripDirection.None);
 
         #endregion
 
@@ -66,11 +66,11 @@ namespace Eltador.MapNavigator
             var rotatedScreenRect = Direction switch
             {
                 ResizeGripDirection.TopRight or ResizeGripDirection.Right => new(
-                    screenArea.Rect.TopRight, new(screenArea.Rect.Height, screenArea.Rect.Width)),
+                    screenArea.Rect.TopRight, new Size(screenArea.Rect.Height, screenArea.Rect.Width)),
                 ResizeGripDirection.BottomRight or ResizeGripDirection.Bottom => new(screenArea.Rect.BottomRight,
                     screenArea.Rect.Size),
                 ResizeGripDirection.BottomLeft or ResizeGripDirection.Left => new(screenArea.Rect.BottomLeft,
-                    new(screenArea.Rect.Height, screenArea.Rect.Width)),
+                    new Size(screenArea.Rect.Height, screenArea.Rect.Width)),
                 _ => screenArea.Rect
             };
 

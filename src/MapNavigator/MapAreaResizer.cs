@@ -135,7 +135,7 @@ namespace Eltador.MapNavigator
                     // Transparent strip centred on the edge widens the pointer hit zone beyond the
                     // visible bar.
                     drawingContext.DrawRectangle(Brushes.Transparent, null,
-                        new(sideTopLeft + new Vector(0, -HitZoneThickness / 2), new(sideWidth, HitZoneThickness)));
+                        new(sideTopLeft + new Vector(0, -HitZoneThickness / 2), new Size(sideWidth, HitZoneThickness)));
                     break;
 
                 case ResizeGripDirection.TopLeft:

@@ -10,6 +10,8 @@ namespace Eltador.Maps
     /// </summary>
     public struct MapTile
     {
+        public const int Size = MapTileKey.TilePixelSize;
+
         public MapTileKey Key { get; init; }
 
         public Task<Bitmap> Image { get; init; }
