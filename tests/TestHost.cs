@@ -10,6 +10,8 @@ using Eltador.Renderer;
 using Eltador.SiteContext.Geocoding;
 using EltadorSettings.Localization;
 using System.Net;
+using System.Runtime.InteropServices;
+using Avalonia.Platform;
 
 [assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(Eltador.MapNavigator.Tests.TestApp))]
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -53,7 +55,7 @@ public class TestHost : ICadSiteLocations, IRendererActiveDocumentObserver, IPGe
 
     public async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request)
     {
-        await Task.Yield();
+        await Task.Delay(50);
         var path = request.RequestUri!.AbsolutePath;
         lock(TileRequests)
         {
@@ -68,7 +70,12 @@ public class TestHost : ICadSiteLocations, IRendererActiveDocumentObserver, IPGe
 
     private static readonly Lazy<byte[]> TilePng = new(() =>
     {
-        using var bitmap = new WriteableBitmap(new PixelSize(256, 256), new Vector(96, 96));
+        using var bitmap = new WriteableBitmap(new PixelSize(256, 256), new Vector(96, 96), PixelFormat.Bgra8888);
+        using(var buffer = bitmap.Lock())
+        {
+            Marshal.Copy(Enumerable.Repeat(unchecked((int)0xFF00FF00), 256 * 256).ToArray(), 0, buffer.Address, 256 * 256);
+        }
+
         using var stream = new MemoryStream();
         bitmap.Save(stream);
         return stream.ToArray();
