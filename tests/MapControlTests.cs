@@ -7,6 +7,8 @@ using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Eltador.AvaloniaTheme;
 using Eltador.ExtensionMethods;
 using Eltador.Maps;
 using Eltador.SiteContext;
@@ -158,5 +160,157 @@ public class MapControlTests
 
         await PixelUntil(TileCorner() + new Point(128, 384), pixel => pixel == Colors.WhiteSmoke);
         Assert.Empty(_host.TileRequests);
+    }
+
+    private GeocodingPoint GeoAt(Point pixel) => new(GeographicTileSpaceConverter.GetLongLat(
+        (GeographicTileSpaceConverter.GetTileLocation(_map.CentrePoint, _map.ZoomLevel).ToPoint() + (pixel - Centre) / MapTile.Size).ToDVec2(),
+        _map.ZoomLevel));
+
+    private static void AssertNear(Point expected, Point actual)
+    {
+        Assert.Equal(expected.X, actual.X, 3);
+        Assert.Equal(expected.Y, actual.Y, 3);
+    }
+
+    [AvaloniaFact]
+    public void LeftDragPansTheMapAndWrapsAtTheAntimeridian()
+    {
+        Show();
+        var start = TilePixel(Berlin);
+
+        Drag(new Point(100, 500), new Point(300, 450));
+
+        AssertNear(start + new Point(200, -50), TilePixel(Berlin));
+        Assert.False(_map.Classes.Contains(MapNavigator.DraggingPseudoClassName));
+
+        _map.ZoomLevel = 2;
+        _map.CentrePoint = new GeocodingPoint(0, 179);
+        Render();
+        Drag(new Point(700, 100), new Point(444, 100));
+        Assert.Equal(-91, _map.CentrePoint.Longitude, 3);
+    }
+
+    [AvaloniaFact]
+    public void WheelAndZoomCommandsKeepTheirPointInPlaceWithinTheZoomLimits()
+    {
+        Show();
+        var cursor = new Point(600, 150);
+        var underCursor = GeoAt(cursor);
+
+        _window.MouseWheel(cursor, new Vector(0, 1));
+
+        Assert.Equal(18, _map.ZoomLevel);
+        AssertNear(cursor, TilePixel(underCursor));
+
+        var point = GeoAt(new Point(200, 450));
+        MapNavigator.DecreaseZoomCommand.Execute(point, _map);
+        Assert.Equal(17, _map.ZoomLevel);
+        AssertNear(new Point(200, 450), TilePixel(point));
+        MapNavigator.IncreaseZoomCommand.Execute(point, _map);
+        AssertNear(new Point(200, 450), TilePixel(point));
+
+        var bubbled = false;
+        _window.AddHandler(InputElement.PointerWheelChangedEvent, (_, _) => bubbled = true);
+        _map.ZoomLevel = 19;
+        _window.MouseWheel(cursor, new Vector(0, 1));
+        Assert.Equal(19, _map.ZoomLevel);
+        Assert.True(bubbled);
+        Assert.False(MapNavigator.IncreaseZoomCommand.CanExecute(null, _map));
+        _map.ZoomLevel = 0;
+        Assert.False(MapNavigator.DecreaseZoomCommand.CanExecute(null, _map));
+        Assert.True(MapNavigator.IncreaseZoomCommand.CanExecute(null, _map));
+    }
+
+    [AvaloniaFact]
+    public void DraggingAnEdgeGripResizesTheAreaAndEscapeRestoresIt()
+    {
+        Show();
+        var metresPerPixel = GeographicTileSpaceConverter.MetresPerPixel(Berlin.Latitude, 17);
+        var rect = _area.GetAreaScreenRectangle()!.Rect;
+        var grip = new Point(rect.Right - 2, rect.Center.Y);
+
+        Drag(grip, grip + new Point(50, 0));
+
+        Assert.Equal(new Size(200 + 50 * metresPerPixel, 150), _area.AreaSize);
+        AssertNear(Centre + new Point(25, 0), TilePixel(_area.AreaCentre));
+
+        _area.AreaCentre = Berlin;
+        _area.AreaSize = new Size(200, 150);
+        Render();
+        Drag(grip, grip + new Point(50, 0), release: false);
+        _window.KeyPress(Key.LeftAlt, RawInputModifiers.Alt);
+
+        Assert.Equal(200 + 100 * metresPerPixel, _area.AreaSize.Width, 6);
+        AssertNear(Centre, TilePixel(_area.AreaCentre));
+
+        _window.KeyPress(Key.Escape, RawInputModifiers.Alt);
+        _window.MouseUp(grip + new Point(60, 0), MouseButton.Left, RawInputModifiers.Alt);
+        Assert.Equal(new Size(200, 150), _area.AreaSize);
+        Assert.Equal(Berlin, _area.AreaCentre);
+    }
+
+    [AvaloniaFact]
+    public void ResizingFollowsTheAreaRotationAndClampsToTheMinimumSize()
+    {
+        Show();
+        var metresPerPixel = GeographicTileSpaceConverter.MetresPerPixel(Berlin.Latitude, 17);
+        _area.AreaRotation = 90;
+
+        Assert.True(_area.AdjustAreaScreenSize(Berlin, new Size(200, 150), new Point(0, 50), ResizeGripDirection.Right, MapAreaResizeBehavior.Standard));
+        Assert.Equal(200 + 50 * metresPerPixel, _area.AreaSize.Width, 6);
+        AssertNear(Centre + new Point(0, 25), TilePixel(_area.AreaCentre));
+
+        Assert.False(_area.AdjustAreaScreenSize(Berlin, new Size(200, 150), new Point(0, 400), ResizeGripDirection.Left, MapAreaResizeBehavior.Standard));
+        Assert.Equal(new Size(MapAreaSelect.MinimumAreaSize, 150), _area.AreaSize);
+        AssertNear(Centre + new Point(0, (200 - MapAreaSelect.MinimumAreaSize) / 2 / metresPerPixel), TilePixel(_area.AreaCentre));
+    }
+
+    [AvaloniaFact]
+    public void DraggingACornerGripTurnsTheAreaWithItsCursorShown()
+    {
+        Show();
+        var rect = _area.GetAreaScreenRectangle()!.Rect;
+        var grip = rect.TopRight + new Point(10, -10);
+        var overlay = OverlayLayer.GetOverlayLayer(_window)!;
+
+        _window.MouseMove(grip);
+        Assert.NotNull(((DrawingImage)overlay.Children.OfType<Image>().Single().Source!).Drawing);
+
+        var turned = Centre + new Point(Centre.Y - grip.Y, grip.X - Centre.X);
+        Drag(grip, turned);
+        Assert.Equal(90, _area.AreaRotation, 6);
+
+        Drag(turned, Centre + new Point(Centre.X - grip.X, Centre.Y - grip.Y), release: false);
+        Assert.Equal(180, _area.CurrentAreaRotation, 6);
+        _window.KeyPress(Key.Escape, RawInputModifiers.None);
+        Assert.Equal(90, _area.CurrentAreaRotation, 6);
+
+        _window.MouseMove(new Point(5, 5));
+        Assert.Empty(overlay.Children.OfType<Image>());
+    }
+
+    [AvaloniaFact]
+    public async Task ModelOutlineIsDrawnFromZoom15AndItsHandleTurnsTheModel()
+    {
+        Show(zoom: 14);
+        await PixelUntil(Centre, pixel => pixel == Color.FromRgb(0, 255, 0));
+        _map.ZoomLevel = 15;
+        await PixelUntil(Centre, pixel => pixel == Colors.Gray);
+        var rotator = _outline.GetVisualChildren().OfType<MapCadModelRotator>().Single();
+        Assert.False(rotator.IsVisible);
+
+        _map.ZoomLevel = 16;
+        Render();
+        var metresPerPixel = GeographicTileSpaceConverter.MetresPerPixel(Berlin.Latitude, 16);
+        Assert.Equal(Math.Ceiling(40 / metresPerPixel + 2), _outline.OutlinePixelBounds.Width);
+        Assert.True(rotator.IsVisible);
+
+        var handle = Centre + new Point(0, _outline.OutlinePixelBounds.Top - 16);
+        _window.MouseMove(handle);
+        Assert.Contains(MapCadModelOutline.PointerOverRotatorPseudoClassName, _outline.Classes);
+
+        Drag(handle, Centre + new Point(Centre.Y - handle.Y, 0));
+        Assert.Equal(90, _outline.ModelRotation, 6);
+        Assert.Equal(90, _outline.CurrentModelRotation, 6);
     }
 }

@@ -59,6 +59,8 @@ public class MapCadModelOutline : MapElement, ICustomHitTest
         // change handler copies the value across before the redraw.
         AffectsRender<MapCadModelOutline>(ModelCenterProperty, ModelOutlinesProperty, FillProperty, StrokeProperty, BackgroundProperty, ModelRotationProperty);
         ModelOutlinesProperty.Changed.AddClassHandler<MapCadModelOutline>(OnOutlinesChanged);
+        // The stroke is drawn into the outline bitmap, so a new stroke (the theme's highlight) rebuilds it.
+        StrokeProperty.Changed.AddClassHandler<MapCadModelOutline>(OnOutlinesChanged);
         FillProperty.OverrideDefaultValue<MapCadModelOutline>(Brushes.Gray);
 
         ModelRotationProperty.Changed.AddClassHandler<MapCadModelOutline, double>((s, e) =>

@@ -191,7 +191,8 @@ public class MapNavigator : Decorator
 
         var interpolationPoint = e.Parameter switch {
             PointerEventArgs mouseEvent => GetTilePoint(mouseEvent),
-            GeocodingPoint gp => GeographicTileSpaceConverter.GetTileLocation(gp, ZoomLevel).ToPoint(),
+            // The point's tile offset from the centre is scaled back to its pixel offset before the zoom.
+            GeocodingPoint gp => CentreTilePoint + (GeographicTileSpaceConverter.GetTileLocation(gp, ZoomLevel).ToPoint() - CentreTilePoint) / Math.Pow(2, zoomDelta),
             _ => (Point?)null
         };
         // Commands without a pointer event or a GeocodingPoint parameter zoom about the current
