@@ -308,6 +308,8 @@ public class MapControlTests
         var handle = Centre + new Point(0, _outline.OutlinePixelBounds.Top - 16);
         _window.MouseMove(handle);
         Assert.Contains(MapCadModelOutline.PointerOverRotatorPseudoClassName, _outline.Classes);
+        var cursor = OverlayLayer.GetOverlayLayer(_window)!.Children.OfType<Image>().Single();
+        Assert.Equal(cursor.Source!.Size, cursor.Bounds.Size);
 
         Drag(handle, Centre + new Point(Centre.Y - handle.Y, 0));
         Assert.Equal(90, _outline.ModelRotation, 6);
