@@ -181,7 +181,7 @@ public class MapControlTests
         Drag(new Point(100, 500), new Point(300, 450));
 
         AssertNear(start + new Point(200, -50), TilePixel(Berlin));
-        Assert.False(_map.Classes.Contains(MapNavigator.DraggingPseudoClassName));
+        Assert.DoesNotContain(MapNavigator.DraggingPseudoClassName, _map.Classes);
 
         _map.ZoomLevel = 2;
         _map.CentrePoint = new GeocodingPoint(0, 179);
@@ -238,12 +238,12 @@ public class MapControlTests
         _area.AreaSize = new Size(200, 150);
         Render();
         Drag(grip, grip + new Point(50, 0), release: false);
-        _window.KeyPress(Key.LeftAlt, RawInputModifiers.Alt);
+        _window.KeyPressQwerty(PhysicalKey.AltLeft, RawInputModifiers.Alt);
 
         Assert.Equal(200 + 100 * metresPerPixel, _area.AreaSize.Width, 6);
         AssertNear(Centre, TilePixel(_area.AreaCentre));
 
-        _window.KeyPress(Key.Escape, RawInputModifiers.Alt);
+        _window.KeyPressQwerty(PhysicalKey.Escape, RawInputModifiers.Alt);
         _window.MouseUp(grip + new Point(60, 0), MouseButton.Left, RawInputModifiers.Alt);
         Assert.Equal(new Size(200, 150), _area.AreaSize);
         Assert.Equal(Berlin, _area.AreaCentre);
@@ -282,7 +282,7 @@ public class MapControlTests
 
         Drag(turned, Centre + new Point(Centre.X - grip.X, Centre.Y - grip.Y), release: false);
         Assert.Equal(180, _area.CurrentAreaRotation, 6);
-        _window.KeyPress(Key.Escape, RawInputModifiers.None);
+        _window.KeyPressQwerty(PhysicalKey.Escape, RawInputModifiers.None);
         Assert.Equal(90, _area.CurrentAreaRotation, 6);
 
         _window.MouseMove(new Point(5, 5));

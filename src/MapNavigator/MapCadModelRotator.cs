@@ -63,6 +63,6 @@ public class MapCadModelRotator : MapElementAdorner<MapCadModelOutline>
     protected override DynamicCursor? CreateCursor() =>
         new((Window)EltadorWindow.GetWindow(AdornedElement)!)
         {
-            Content = new Image { Source = new DrawingImage(CursorDrawing), Stretch = Stretch.None }
+            Content = new Image { Source = new DrawingImage(CursorDrawing!), Stretch = Stretch.None }
         };
 }
