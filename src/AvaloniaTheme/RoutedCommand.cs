@@ -31,16 +31,10 @@ namespace Eltador.AvaloniaTheme
         public RoutedCommand(string name, Type? ownerType)
         {
             Name = name;
-            OwnerType = ownerType;
-            lock(Commands)
-            {
-                Commands.Add(this);
-            }
+            Commands.Add(this);
         }
 
         public string Name { get; }
-
-        public Type? OwnerType { get; }
 
         public event EventHandler? CanExecuteChanged;
 
@@ -74,13 +68,7 @@ namespace Eltador.AvaloniaTheme
         /// </summary>
         public static void InvalidateRequerySuggested()
         {
-            RoutedCommand[] commands;
-            lock(Commands)
-            {
-                commands = Commands.ToArray();
-            }
-
-            foreach(var command in commands)
+            foreach(var command in Commands)
             {
                 command.CanExecuteChanged?.Invoke(command, EventArgs.Empty);
             }

@@ -47,10 +47,7 @@ namespace Eltador.AvaloniaTheme
             var subscriber = new WeakEventSubscriber<NotifyCollectionChangedEventArgs>();
             subscriber.Event += (sender, _, e) => handler(sender, e);
             WeakEvents.CollectionChanged.Subscribe(source, subscriber);
-            lock(Subscribers)
-            {
-                Subscribers.GetOrCreateValue(owner).Add(subscriber);
-            }
+            Subscribers.GetOrCreateValue(owner).Add(subscriber);
         }
     }
 }

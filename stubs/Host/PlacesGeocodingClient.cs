@@ -12,16 +12,7 @@ public class PlacesGeocodingClient : IGeocodingClient
     /// </summary>
     public const double MaxDistance = 25;
 
-    private readonly string _placesFile;
-
-    public PlacesGeocodingClient() : this(Path.Combine(AppContext.BaseDirectory, "places.csv"))
-    {
-    }
-
-    public PlacesGeocodingClient(string placesFile)
-    {
-        _placesFile = placesFile;
-    }
+    private readonly string _placesFile = Path.Combine(AppContext.BaseDirectory, "places.csv");
 
     public async Task<GeocodingResult> GetLocationDataAsync(GeocodingPoint point, string language)
     {
