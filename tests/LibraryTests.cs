@@ -39,6 +39,7 @@ public class LibraryTests
         var failed = provider.GetMapTile(key);
         await Assert.ThrowsAsync<HttpRequestException>(() => failed.Image);
         Assert.EndsWith($"/12/{key.X}/{key.Y}.png", host.TileRequests.Single());
+        Assert.DoesNotContain("//", host.TileRequests.Single());
 
         host.TileStatus = _ => HttpStatusCode.OK;
         var retried = provider.GetMapTile(key);

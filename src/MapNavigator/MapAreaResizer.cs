@@ -172,6 +172,7 @@ namespace Eltador.MapNavigator
         {
             base.StartDrag(e);
             _dragStart = (e.GetPosition(this), AdornedElement.AreaCentre, AdornedElement.AreaSize);
+            _currentDragPosition = null;
             _withinBounds = true;
         }
 

@@ -144,15 +144,16 @@ public class MapCadModelOutline : MapElement, ICustomHitTest
         // Outlines are redrawn only when the zoom actually changes and only from one level below
         // MinimumZoomLevel upward. For example, with a minimum of 15, zoom 14 already builds the
         // bitmap, so the outline is ready when the user zooms to 15. Below 14 the cached bitmap
-        // and the rotator's visibility are left untouched.
+        // is left untouched.
         if (_lastZoomLevel != ZoomLevel && ZoomLevel > MinimumZoomLevel - 1)
         {
             _lastZoomLevel = ZoomLevel;
             UpdateOutlineGeometries();
-            // The rotation handle is shown only above the minimum level. At exactly
-            // MinimumZoomLevel the outline is drawn but cannot be rotated.
-            _rotationAdorner.IsVisible = ZoomLevel > MinimumZoomLevel;
         }
+
+        // The rotation handle is shown only above the minimum level, whatever level the zoom
+        // came from. At exactly MinimumZoomLevel the outline is drawn but cannot be rotated.
+        _rotationAdorner.IsVisible = ZoomLevel > MinimumZoomLevel;
     }
 
     public IBrush Fill

@@ -165,7 +165,7 @@ namespace Eltador.Maps
         protected virtual async Task<Bitmap> DownloadTileImageAsync(MapTileKey key)
         {
             // Tile URLs follow the zoom/x/y.png layout of the tile server.
-            var requestUri = $"{BaseApiUri}/{key.Zoom}/{key.X}/{key.Y}.png";
+            var requestUri = $"{BaseApiUri}{key.Zoom}/{key.X}/{key.Y}.png";
 
             using var request = new HttpRequestMessage(HttpMethod.Get, requestUri);
             using var response = await _httpProvider.SendAsync(request).ConfigureAwait(false);
