@@ -92,7 +92,7 @@ public class MapNavigator : Decorator
     /// <summary>
     /// Defines the <see cref="GeocodingBounds"/> property.
     /// </summary>
-    public static readonly DirectProperty<MapNavigator, GeocodingBounds> GecodingBoundsProperty =
+    public static readonly DirectProperty<MapNavigator, GeocodingBounds> GeocodingBoundsProperty =
         AvaloniaProperty.RegisterDirect<MapNavigator, GeocodingBounds>(nameof(GeocodingBounds),
             o => o.GeocodingBounds);
 
@@ -102,7 +102,7 @@ public class MapNavigator : Decorator
     public GeocodingBounds GeocodingBounds
     {
         get => _geocodingBounds;
-        private set => SetAndRaise(GecodingBoundsProperty, ref _geocodingBounds, value);
+        private set => SetAndRaise(GeocodingBoundsProperty, ref _geocodingBounds, value);
     }
 
     /// <summary>
