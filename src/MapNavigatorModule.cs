@@ -49,13 +49,13 @@ namespace Eltador
 
         public ModelLocationDataProvider(
             ICadSiteLocations cadSiteLocationProvider,
-            IPGeoloactionClient ipGeoloactionClient, 
+            IPGeoloactionClient ipGeolocationClient,
             IGeocodingClient geocodingClient,
             IRendererActiveDocumentObserver rendererActiveDocumentObserver,
             EltadorSettings.Localization.ILanguagesProvider languagesProvider)
         {
             _cadSiteLocationProvider = cadSiteLocationProvider;
-            _ipGeolocationClient = ipGeoloactionClient;
+            _ipGeolocationClient = ipGeolocationClient;
             _geocodingClient = geocodingClient;
             _rendererActiveDocumentObserver = rendererActiveDocumentObserver;
             _languagesProvider = languagesProvider;

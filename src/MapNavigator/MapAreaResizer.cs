@@ -109,7 +109,7 @@ namespace Eltador.MapNavigator
             }
 
             var rotatedRect = rectangle.Rect;
-            using var clip = drawingContext.PushTransform(rectangle.Transform.Value);
+            using var transformState = drawingContext.PushTransform(rectangle.Transform.Value);
 
             var penThickness = Pen?.Thickness ?? 0;
             var actualThickness = Thickness + penThickness;

@@ -283,12 +283,12 @@ public class MapCadModelOutline : MapElement, ICustomHitTest
                 {
                     // Outline points are already two-dimensional. Only x and y are scaled into
                     // pixel space.
-                    var worldPointer = new Point(outline[i].x * scaleFactor, outline[i].y * scaleFactor);
+                    var pixelPoint = new Point(outline[i].x * scaleFactor, outline[i].y * scaleFactor);
 
                     if (i == 0)
-                        context.BeginFigure(worldPointer, true);
+                        context.BeginFigure(pixelPoint, true);
                     else
-                        context.LineTo(worldPointer);
+                        context.LineTo(pixelPoint);
                 }
 
                 context.EndFigure(true);

@@ -334,7 +334,7 @@ public class MapNavigator : Decorator
             .Select(GetMapTile);
         _knownTiles.UnionWith(newTiles);
 
-        var pendingRects = new List<Rect>();
+        var failedTileRects = new List<Rect>();
         // Status >= RanToCompletion means the task has finished, whether completed, cancelled or
         // faulted. Unfinished tiles are not drawn at all. Finished tiles that did not complete get
         // an outline.
@@ -357,11 +357,11 @@ public class MapNavigator : Decorator
                     new Rect(knownTile.Image.Result!.Size),
                     tileRect);
             else
-                pendingRects.Add(tileRect);
+                failedTileRects.Add(tileRect);
         }
 
         // Outlines are drawn after all images so neighbouring tiles cannot paint over them.
-        foreach (var rect in pendingRects)
+        foreach (var rect in failedTileRects)
         {
             drawingContext.DrawRectangle(null, new Pen(Brushes.Red), rect);
         }
