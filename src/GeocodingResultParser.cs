@@ -22,7 +22,6 @@ namespace Eltador
             var placeName = new[] { address.City, address.Town, address.Village }.FirstOrDefault(x => !String.IsNullOrEmpty(x));
             if(String.IsNullOrEmpty(placeName))
             {
-                cityData = null;
                 return false;
             }
 
@@ -32,7 +31,7 @@ namespace Eltador
             }
             else
             {
-                cityData = placeName ?? "";
+                cityData = placeName;
             }
             return true;
         }

@@ -29,7 +29,7 @@ namespace Eltador
             // ResourceInclude instances.
             builder.RegisterInstance(new ResourceInclude((Uri)null)
             {
-                Source = new Uri($"avares://Eltador.MapNavigator/MapNavigator/MapNavigatorThemes.axaml")
+                Source = new Uri("avares://Eltador.MapNavigator/MapNavigator/MapNavigatorThemes.axaml")
             });
         }
     }

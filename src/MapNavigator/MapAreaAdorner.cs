@@ -82,7 +82,7 @@ namespace Eltador.MapNavigator
                 ResizeGripDirection.TopRight or ResizeGripDirection.Right => 90,
                 ResizeGripDirection.BottomRight or ResizeGripDirection.Bottom => 180,
                 ResizeGripDirection.BottomLeft or ResizeGripDirection.Left => 270,
-                _ => 00
+                _ => 0
             }, rotatedScreenRect.X, rotatedScreenRect.Y));
             // Applied after the grip rotation so the area's own rotation is layered on top.
             rectTransform.Children.Add(screenArea.Transform);

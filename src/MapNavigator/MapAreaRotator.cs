@@ -28,7 +28,7 @@ public class MapAreaRotator : MapAreaAdorner
     /// dereference it with ! and assume one is always present.
     /// </summary>
     private Point? AreaPixelCenter 
-        => ((Geometry)AdornedElement.GetAreaScreenRectangle())?.Transform 
+        => AdornedElement.GetAreaScreenRectangle()?.Transform 
             is RotateTransform { CenterX: var centerX, CenterY: var centerY } ? new Point(centerX, centerY) : null;
 
     public override void Render(DrawingContext drawingContext)

@@ -113,8 +113,7 @@ namespace Eltador.Maps
         public ICollection<MapTile> GetMapTiles(GeocodingBounds bounds, int zoom)
         {
             var mapTileKeys = GetMapTileKeys(bounds, zoom);
-            var tiles = mapTileKeys.Select(GetMapTile).ToArray();
-            return tiles;
+            return mapTileKeys.Select(GetMapTile).ToArray();
         }
 
 
