@@ -211,12 +211,12 @@ public class MapControlTests
 
         var bubbled = false;
         _window.AddHandler(InputElement.PointerWheelChangedEvent, (_, _) => bubbled = true);
-        _map.ZoomLevel = 19;
+        _map.ZoomLevel = MapNavigator.MaxZoom;
         _window.MouseWheel(cursor, new Vector(0, 1));
-        Assert.Equal(19, _map.ZoomLevel);
+        Assert.Equal(MapNavigator.MaxZoom, _map.ZoomLevel);
         Assert.True(bubbled);
         Assert.False(MapNavigator.IncreaseZoomCommand.CanExecute(null, _map));
-        _map.ZoomLevel = 0;
+        _map.ZoomLevel = MapNavigator.MinZoom;
         Assert.False(MapNavigator.DecreaseZoomCommand.CanExecute(null, _map));
         Assert.True(MapNavigator.IncreaseZoomCommand.CanExecute(null, _map));
     }

@@ -5,6 +5,7 @@ using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Media.Imaging;
 using Avalonia.Themes.Fluent;
 using Eltador.Cad.SiteLocations;
+using Eltador.Maps;
 using Eltador.Network;
 using Eltador.Renderer;
 using Eltador.SiteContext.Geocoding;
@@ -70,10 +71,10 @@ public class TestHost : ICadSiteLocations, IRendererActiveDocumentObserver, IPGe
 
     private static readonly Lazy<byte[]> TilePng = new(() =>
     {
-        using var bitmap = new WriteableBitmap(new PixelSize(256, 256), new Vector(96, 96), PixelFormat.Bgra8888);
+        using var bitmap = new WriteableBitmap(new PixelSize(MapTile.Size, MapTile.Size), new Vector(96, 96), PixelFormat.Bgra8888);
         using(var buffer = bitmap.Lock())
         {
-            Marshal.Copy(Enumerable.Repeat(unchecked((int)0xFF00FF00), 256 * 256).ToArray(), 0, buffer.Address, 256 * 256);
+            Marshal.Copy(Enumerable.Repeat(unchecked((int)0xFF00FF00), MapTile.Size * MapTile.Size).ToArray(), 0, buffer.Address, MapTile.Size * MapTile.Size);
         }
 
         using var stream = new MemoryStream();
